@@ -24,7 +24,6 @@ internal static class ModernFolderPicker
             if (available == null)
             {
                 IFileOpenDialog dialog = Create();
-                available = dialog != null;
                 if (dialog != null) Marshal.ReleaseComObject(dialog);
             }
             return available.Value;
@@ -67,16 +66,18 @@ internal static class ModernFolderPicker
         }
     }
 
+    // Every try records whether the dialog could be created, so Available after a Pick that
+    // returned null does not create a second dialog only to find out.
     private static IFileOpenDialog Create()
     {
+        IFileOpenDialog dialog = null;
         try
         {
-            return (IFileOpenDialog)Activator.CreateInstance(Type.GetTypeFromCLSID(FileOpenDialogClass, true));
+            dialog = (IFileOpenDialog)Activator.CreateInstance(Type.GetTypeFromCLSID(FileOpenDialogClass, true));
         }
-        catch
-        {
-            return null;
-        }
+        catch { }
+        available = dialog != null;
+        return dialog;
     }
 
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
