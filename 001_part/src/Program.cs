@@ -216,7 +216,7 @@ internal static class SensorHelper
     {
       CollectFans(hardware, fans);
     }
-    return "[" + string.Join(",", fans.ToArray()) + "]";
+    return "[" + string.Join(",", fans) + "]";
   }
 
   private static void CollectFans(IHardware hardware, List<string> fans)
@@ -261,7 +261,7 @@ internal static class SensorHelper
   private static double? ReadCpuTemperature(Computer computer)
   {
     double package = double.NaN;
-    double ccdMax = double.NaN;
+    double core = double.NaN;
     double other = double.NaN;
     double tctl = double.NaN;
 
@@ -305,7 +305,7 @@ internal static class SensorHelper
         }
         else if (name.Contains("core average") || name.Contains("core max"))
         {
-          if (double.IsNaN(ccdMax) || value > ccdMax) ccdMax = value;
+          if (double.IsNaN(core) || value > core) core = value;
         }
         else if (double.IsNaN(other) || value > other)
         {
@@ -318,7 +318,7 @@ internal static class SensorHelper
     // bucket holds the highest reading across all CPUs.
     if (!double.IsNaN(tctl)) return tctl;
     if (!double.IsNaN(package)) return package;
-    if (!double.IsNaN(ccdMax)) return ccdMax;
+    if (!double.IsNaN(core)) return core;
     if (!double.IsNaN(other)) return other;
     return null;
   }
