@@ -2,10 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -220,7 +217,7 @@ internal sealed class SetupWindow
         };
         // The window cannot be closed mid-install. Closing from the success page launches the app
         // if launch-after was chosen.
-        Window.Closing += delegate(object sender, System.ComponentModel.CancelEventArgs e)
+        Window.Closing += delegate(object sender, CancelEventArgs e)
         {
             if (installing) e.Cancel = true;
             else if (page == 4 && choices != null && choices.LaunchAfter) EnsureAppLaunched();
